@@ -138,8 +138,9 @@ namespace DatabaseLib
                     StreamReader srSql = new StreamReader(fsSql, Encoding.Default);
                     string strLine = srSql.ReadToEnd();
 
-                    // The connection is not switched to the new database, so the script must
-                    // select it itself.
+                    // The connection is switched to the new database, so the script's objects
+                    // are created there.
+                    conn.ChangeDatabase(strDBName);
                     MySqlScript mySqlScriptCmd = new MySqlScript(conn);
                     mySqlScriptCmd.Query = strLine;
                     mySqlScriptCmd.Delimiter = ";";
