@@ -343,9 +343,8 @@ namespace DatabaseLib
                     StringBuilder sbSql = new StringBuilder();
 
                     // A line that is only "GO", in any case and with any spaces around it, ends a
-                    // batch; "GO" is a client-side separator that the server would reject. Only
-                    // text followed by a GO line is sent, so lines after the last GO are never
-                    // executed.
+                    // batch; "GO" is a client-side separator that the server would reject. The
+                    // text after the last GO line is sent as the final batch.
                     while ((sline = sr.ReadLine() )!= null)
                     {
                         if (sline.Trim().ToUpper() != "GO")
@@ -359,6 +358,11 @@ namespace DatabaseLib
                             // Clears the buffer so the next batch starts empty.
                             sbSql.Remove(0, sbSql.Length);
                         }
+                    }
+                    if (sbSql.ToString().Trim() != "")
+                    {
+                        cmd.CommandText = sbSql.ToString();
+                        cmd.ExecuteNonQuery();
                     }
                     fs.Dispose();
                 }
@@ -420,8 +424,8 @@ namespace DatabaseLib
                     StreamReader sr = new StreamReader(fs, Encoding.Default);
                     StringBuilder sbSql = new StringBuilder();
 
-                    // Splits batches on "GO" lines in the same way as DllDatabaseScript; text
-                    // after the last GO is never sent.
+                    // Splits batches on "GO" lines in the same way as DllDatabaseScript, and
+                    // sends the text after the last GO as well.
                     while ((sline = sr.ReadLine()) != null)
                     {
                         if (sline.Trim().ToUpper() != "GO")
@@ -434,6 +438,11 @@ namespace DatabaseLib
                             cmd.ExecuteNonQuery();
                             sbSql.Remove(0, sbSql.Length);
                         }
+                    }
+                    if (sbSql.ToString().Trim() != "")
+                    {
+                        cmd.CommandText = sbSql.ToString();
+                        cmd.ExecuteNonQuery();
                     }
                     fs.Dispose();
                 }
