@@ -8,7 +8,7 @@ strDir=$(mktemp -d)
 iPort=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 strSock="$strDir/mysqld.sock"
 
-mariadb-install-db --user=root --datadir="$strDir/data" --auth-root-authentication-method=socket > "$strDir/install.log" 2>&1 \
+mariadb-install-db --no-defaults --user=root --datadir="$strDir/data" --auth-root-authentication-method=socket > "$strDir/install.log" 2>&1 \
     || { cat "$strDir/install.log"; exit 1; }
 mariadbd --no-defaults --user=root --datadir="$strDir/data" --socket="$strSock" --port="$iPort" \
     --bind-address=127.0.0.1 --pid-file="$strDir/mysqld.pid" --log-error="$strDir/error.log" &
