@@ -25,7 +25,7 @@ namespace System.Data.OleDb
     /// <summary>
     /// 连接：Access数据库文件或Excel工作簿
     /// </summary>
-    public class OleDbConnection : IDisposable
+    public class OleDbConnection
     {
         private readonly string m_strConnect;
         internal SQLiteConnection Sqlite;
@@ -66,11 +66,6 @@ namespace System.Data.OleDb
                 Sqlite.Close();
                 Sqlite = null;
             }
-        }
-
-        public void Dispose()
-        {
-            Close();
         }
 
         /// <summary>
@@ -190,10 +185,6 @@ namespace System.Data.OleDb
 
         internal SQLiteCommand ToSqlite()
         {
-            if (Connection == null || Connection.Sqlite == null)
-            {
-                throw new InvalidOperationException("The connection is not open.");
-            }
             SQLiteCommand cmd = new SQLiteCommand(CommandText, Connection.Sqlite);
             foreach (OleDbParameter para in Parameters.Items)
             {

@@ -77,9 +77,6 @@ namespace SqlServerStub
                         case 0x03:
                             Rpc(byData, bw);
                             break;
-                        case 0x06:
-                            WriteDone(bw, 0xFD, 0x20, 0);
-                            break;
                         default:
                             return;
                     }
@@ -253,61 +250,29 @@ namespace SqlServerStub
             Execute(strSql, lsParams, bw, true);
         }
 
+        /// <summary>
+        /// 参数值：NVARCHAR (AddWithValue的字符串) 和 IMAGE (SqlDbType.Image)
+        /// </summary>
         private static object ReadValue(byte[] byData, ref int iPos)
         {
             byte byType = byData[iPos++];
-            byte[] byValue;
-            switch (byType)
+            int iLen;
+            if (byType == 0xE7 && BitConverter.ToUInt16(byData, iPos) != 0xFFFF)
             {
-                case 0xE7:  // NVARCHAR
-                case 0xA5:  // VARBINARY
-                    ushort iMax = BitConverter.ToUInt16(byData, iPos);
-                    iPos += 2 + (byType == 0xE7 ? s_byCollation.Length : 0);
-                    if (iMax == 0xFFFF)
-                    {
-                        byValue = ReadPlp(byData, ref iPos);
-                    }
-                    else
-                    {
-                        int iLen = BitConverter.ToUInt16(byData, iPos);
-                        iPos += 2;
-                        byValue = iLen == 0xFFFF ? null : Slice(byData, ref iPos, iLen);
-                    }
-                    break;
-                case 0x63:  // NTEXT
-                case 0x22:  // IMAGE
-                    iPos += 4 + (byType == 0x63 ? s_byCollation.Length : 0);
-                    int iLength = BitConverter.ToInt32(byData, iPos);
-                    iPos += 4;
-                    byValue = iLength < 0 ? null : Slice(byData, ref iPos, iLength);
-                    break;
-                default:
-                    throw new NotSupportedException("parameter type 0x" + byType.ToString("X2") + " is not supported by the stand-in");
+                // Max length (not nvarchar(max)) and collation, then a two-byte length.
+                iPos += 2 + s_byCollation.Length;
+                iLen = BitConverter.ToUInt16(byData, iPos);
+                iPos += 2;
+                return iLen == 0xFFFF ? DBNull.Value : (object)Encoding.Unicode.GetString(Slice(byData, ref iPos, iLen));
             }
-            if (byValue == null)
+            if (byType == 0x22)
             {
-                return DBNull.Value;
+                // Max length, then a four-byte length.
+                iLen = BitConverter.ToInt32(byData, iPos + 4);
+                iPos += 8;
+                return iLen < 0 ? DBNull.Value : (object)Slice(byData, ref iPos, iLen);
             }
-            return (byType == 0xE7 || byType == 0x63) ? Encoding.Unicode.GetString(byValue) : (object)byValue;
-        }
-
-        private static byte[] ReadPlp(byte[] byData, ref int iPos)
-        {
-            ulong lTotal = BitConverter.ToUInt64(byData, iPos);
-            iPos += 8;
-            if (lTotal == ulong.MaxValue)
-            {
-                return null;
-            }
-            MemoryStream ms = new MemoryStream();
-            int iChunk;
-            while ((iChunk = BitConverter.ToInt32(byData, iPos)) != 0)
-            {
-                iPos += 4;
-                ms.Write(Slice(byData, ref iPos, iChunk), 0, iChunk);
-            }
-            iPos += 4;
-            return ms.ToArray();
+            throw new NotSupportedException("parameter type 0x" + byType.ToString("X2") + " is not supported by the stand-in");
         }
 
         private static byte[] Slice(byte[] byData, ref int iPos, int iLen)
