@@ -24,8 +24,12 @@ namespace DatabaseLib
         /// <param name="strConnect">数据库连接串</param>
         public static void ConnectDB(string strConnect)
         {
-            AccessConnEx = new OleDbConnection(strConnect);
-            AccessConnEx.Open();
+            // The new connection replaces the shared one once it is open, and the earlier one is
+            // closed then.
+            OleDbConnection conOleDb = new OleDbConnection(strConnect);
+            conOleDb.Open();
+            CloseDB();
+            AccessConnEx = conOleDb;
         }
 
         /// <summary>
@@ -59,8 +63,8 @@ namespace DatabaseLib
                 OleDbCommand oledbCmd = new OleDbCommand();
                 oledbCmd.Connection = AccessConnEx;
                 // A statement containing ';' is split and run one piece at a time on one command.
-                // The result is the affected-row count of the last piece. A ';' inside a string
-                // literal also splits.
+                // The result is the affected-row count of the last piece, or -1 when a piece fails.
+                // A ';' inside a string literal also splits.
                 if (strSql.Contains(';'))
                 {
                     string[] strTemp = strSql.Split(';');
@@ -82,6 +86,7 @@ namespace DatabaseLib
             }
             catch (Exception ex)
             {
+                iRes = -1;
                 FileLog.ErrWrite(ex.Message);
             }
 
@@ -158,6 +163,7 @@ namespace DatabaseLib
             }
             catch (Exception ex)
             {
+                iRes = -1;
                 // The failing statement is appended to the logged message.
                 FileLog.ErrWrite(ex.Message + strSql);
             }
@@ -291,6 +297,7 @@ namespace DatabaseLib
                     for (int i = 0; i < strTemp.Length; i++)
                     {
                         if (string.IsNullOrEmpty(strTemp[i])) continue;
+                        if (null != cmd) cmd.Dispose();
                         cmd = new OleDbCommand();
                         cmd.Connection = conOleDb;
                         cmd.CommandText = strTemp[i];
@@ -313,11 +320,12 @@ namespace DatabaseLib
             }
             catch (Exception ex)
             {
+                iRes = -1;
                 FileLog.ErrWrite(ex.Message + strSql);
             }
             finally
             {
-                // Only the command created last is disposed here.
+                // The loop disposes each earlier command; the last one is disposed here.
                 if (null != cmd)
                 {
                     cmd.Dispose();

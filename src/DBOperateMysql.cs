@@ -25,9 +25,9 @@ namespace DatabaseLib
             
             try
             {
-                MySqlConnection conOleDb = new MySqlConnection(strConnect);
+                using MySqlConnection conOleDb = new MySqlConnection(strConnect);
                 conOleDb.Open();
-                MySqlCommand cmd = new MySqlCommand(strSql, conOleDb);
+                using MySqlCommand cmd = new MySqlCommand(strSql, conOleDb);
                 iRes = cmd.ExecuteNonQuery();
                 cmd.Dispose();
                 conOleDb.Close();
@@ -53,9 +53,9 @@ namespace DatabaseLib
             DataSet ds = new DataSet();
             try
             {
-                MySqlConnection conOleDb = new MySqlConnection(strConnect);
+                using MySqlConnection conOleDb = new MySqlConnection(strConnect);
                 conOleDb.Open();
-                MySqlDataAdapter adapter = new MySqlDataAdapter(strSql, conOleDb);
+                using MySqlDataAdapter adapter = new MySqlDataAdapter(strSql, conOleDb);
                 adapter.Fill(ds);
                 adapter.Dispose();
                 conOleDb.Close();
@@ -130,11 +130,10 @@ namespace DatabaseLib
 
                 iRes = -3;
                 //读取脚本
-                using (FileStream fsSql = new FileStream(strScriptPath, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fsSql = new FileStream(strScriptPath, FileMode.Open, FileAccess.Read))
                 {
                     // Encoding.Default is the system ANSI code page, so the script must be saved
-                    // in that encoding. The file is opened for read and write, so the caller also
-                    // needs write access to it.
+                    // in that encoding. The file is opened for reading only.
                     StreamReader srSql = new StreamReader(fsSql, Encoding.Default);
                     string strLine = srSql.ReadToEnd();
 

@@ -22,9 +22,12 @@ namespace DatabaseLib
 
         public static void ConnectDB(string strConnect)
         {
-            // Calling ConnectDB again replaces the field without closing the earlier connection.
-            SQLServerConnEx = new SqlConnection(strConnect);
-            SQLServerConnEx.Open();
+            // The new connection replaces the shared one once it is open, and the earlier one is
+            // closed then.
+            SqlConnection connection = new SqlConnection(strConnect);
+            connection.Open();
+            CloseDB();
+            SQLServerConnEx = connection;
         }
 
         public static void CloseDB()
@@ -337,7 +340,7 @@ namespace DatabaseLib
 
                 iRetValue = -3;
 
-                using (FileStream fs = new FileStream(strScriptPath, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = new FileStream(strScriptPath, FileMode.Open, FileAccess.Read))
                 {
                     StreamReader sr = new StreamReader(fs, Encoding.Default);
                     StringBuilder sbSql = new StringBuilder();
@@ -419,7 +422,7 @@ namespace DatabaseLib
 
                 iRetValue = -3;
 
-                using (FileStream fs = new FileStream(strScriptPath, FileMode.Open, FileAccess.ReadWrite))
+                using (FileStream fs = new FileStream(strScriptPath, FileMode.Open, FileAccess.Read))
                 {
                     StreamReader sr = new StreamReader(fs, Encoding.Default);
                     StringBuilder sbSql = new StringBuilder();
@@ -565,8 +568,8 @@ namespace DatabaseLib
                         cmd.CommandText = strSqlArray[i];
                         cmd.Parameters.Add("@image", SqlDbType.Image).Value = lsImageArray[i];
                         // Only the row count of the last statement is returned. A failure partway
-                        // through leaves the earlier statements already applied, because no
-                        // transaction is used.
+                        // through returns -1 and leaves the earlier statements already applied,
+                        // because no transaction is used.
                         iRetCount = cmd.ExecuteNonQuery();
                         cmd.Dispose();
                     }
@@ -583,6 +586,7 @@ namespace DatabaseLib
             }
             catch (Exception ex)
             {
+                iRetCount = -1;
                 FileLog.ErrWrite(ex.Message);
             }
             finally

@@ -25,9 +25,9 @@ namespace DatabaseLib
             if (string.IsNullOrEmpty(strConnect) || string.IsNullOrEmpty(strSql)) return iRes;
             try
             {
-                SQLiteConnection conOleDb = new SQLiteConnection(strConnect);
+                using SQLiteConnection conOleDb = new SQLiteConnection(strConnect);
                 conOleDb.Open();
-                SQLiteCommand cmd = new SQLiteCommand(strSql, conOleDb);
+                using SQLiteCommand cmd = new SQLiteCommand(strSql, conOleDb);
                 iRes = cmd.ExecuteNonQuery();
                 conOleDb.Close();
             }
@@ -51,9 +51,9 @@ namespace DatabaseLib
             DataSet ds = new DataSet();
             try
             {
-                SQLiteConnection conOleDb = new SQLiteConnection(strConnect);
+                using SQLiteConnection conOleDb = new SQLiteConnection(strConnect);
                 conOleDb.Open();
-                SQLiteDataAdapter adapter = new SQLiteDataAdapter();
+                using SQLiteDataAdapter adapter = new SQLiteDataAdapter();
                 adapter.SelectCommand = new SQLiteCommand(strSql, conOleDb);
                 adapter.Fill(ds);
                 conOleDb.Close();

@@ -52,6 +52,7 @@ namespace DatabaseLib.Tests
             string strDBName = "dblib_" + Guid.NewGuid().ToString("N");
             string strScript = Path.GetTempFileName();
             File.WriteAllText(strScript, "CREATE TABLE t(id INT, name VARCHAR(20));\nINSERT INTO t VALUES(1, 'a'), (2, 'b');\n");
+            File.SetAttributes(strScript, FileAttributes.ReadOnly);
 
             Assert.Equal(0, DBOperate.CreateDatabase("mysql", ServerConn(), strDBName, strScript));
             DBOperate.strDBType = "mysql";

@@ -40,6 +40,8 @@ namespace DatabaseLib.Tests
             Assert.Equal(3, dt.Rows.Count);
             Assert.Equal(DBNull.Value, dt.Rows[0]["name"]);
             Assert.Equal("c", dt.Rows[2]["name"]);
+            // A later piece failing gives -1, not the earlier piece's count.
+            Assert.Equal(-1, DBOperate.ExcuteNonQuery("INSERT INTO t VALUES(4, 'd', ##);INSERT INTO no_such_table VALUES(1)"));
         }
 
         [Fact]
@@ -56,6 +58,7 @@ namespace DatabaseLib.Tests
             Assert.Equal(byImage, (byte[])dt.Rows[0]["photo"]);
             Assert.Equal(lsImages[0], (byte[])dt.Rows[1]["photo"]);
             Assert.Equal(lsImages[1], (byte[])dt.Rows[2]["photo"]);
+            Assert.Equal(-1, DBOperate.UpdateMutiImage("UPDATE t SET photo = ? WHERE id = 1;UPDATE no_such_table SET photo = ?", lsImages));
         }
 
         [Fact]
@@ -66,6 +69,7 @@ namespace DatabaseLib.Tests
             Assert.True(DBOperate.isConnEx);
             Assert.Equal(1, DBOperate.ExcuteNonQueryEx("INSERT INTO t VALUES(1, 'a', ##);INSERT INTO t VALUES(2, ##, ##)"));
             Assert.Equal(DBNull.Value, DBOperate.ExcuteQueryEx("SELECT name FROM t WHERE id = 2").Tables[0].Rows[0]["name"]);
+            Assert.Equal(-1, DBOperate.ExcuteNonQueryEx("DELETE FROM t WHERE id = 1;DELETE FROM no_such_table"));
             DBOperate.CloseDB();
             Assert.False(DBOperate.isConnEx);
             Assert.Equal(-1, DBOperate.ExcuteNonQueryEx("DELETE FROM t"));

@@ -45,6 +45,8 @@ namespace DatabaseLib.Tests
         {
             string strPath = Path.GetTempFileName();
             File.WriteAllText(strPath, strText);
+            // Only reading is needed; as root this is not enforced.
+            File.SetAttributes(strPath, FileAttributes.ReadOnly);
             return strPath;
         }
 
@@ -138,6 +140,7 @@ namespace DatabaseLib.Tests
             Assert.Equal(byImage, (byte[])dt.Rows[0]["data"]);
             Assert.Equal(lsImages[0], (byte[])dt.Rows[1]["data"]);
             Assert.Equal(lsImages[1], (byte[])dt.Rows[2]["data"]);
+            Assert.Equal(-1, DBOperate.UpdateMutiImage("INSERT INTO img VALUES(4, @image);INSERT INTO no_such_table VALUES(@image)", lsImages));
         }
 
         [Fact]

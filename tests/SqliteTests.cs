@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Linq;
 using CommonLib;
 using DatabaseLib;
 using Xunit;
@@ -18,6 +19,14 @@ namespace DatabaseLib.Tests
             DBOperate.strDBType = "sqlite";
             DBOperate.strConnect = "Data Source=" + strFile;
             return strFile;
+        }
+
+        /// <summary>
+        /// How many of this process's open file handles point at strFile (Linux /proc).
+        /// </summary>
+        private static int OpenHandles(string strFile)
+        {
+            return Directory.GetFiles("/proc/self/fd").Count(strFd => new FileInfo(strFd).LinkTarget == strFile);
         }
 
         [Fact]
@@ -49,12 +58,14 @@ namespace DatabaseLib.Tests
         }
 
         [Fact]
-        public void BadSql_ReturnsMinusOne_AndLogsError()
+        public void BadSql_ReturnsMinusOne_LogsError_AndClosesFile()
         {
-            NewDatabase();
+            string strFile = NewDatabase();
             Assert.Equal(-1, DBOperate.ExcuteNonQuery("INSERT INTO no_such_table_sqlite VALUES(1)"));
             string strLog = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, FileLog.strErrFileName));
             Assert.Contains("no_such_table_sqlite", strLog);
+            Assert.Empty(DBOperate.ExcuteQuery("SELECT * FROM no_such_table_sqlite").Tables);
+            Assert.Equal(0, OpenHandles(strFile));
         }
     }
 }
