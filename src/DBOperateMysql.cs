@@ -25,13 +25,13 @@ namespace DatabaseLib
             
             try
             {
-                using MySqlConnection conOleDb = new MySqlConnection(strConnect);
-                conOleDb.Open();
-                using MySqlCommand cmd = new MySqlCommand(strSql, conOleDb);
+                using MySqlConnection conMysql = new MySqlConnection(strConnect);
+                conMysql.Open();
+                using MySqlCommand cmd = new MySqlCommand(strSql, conMysql);
                 iRes = cmd.ExecuteNonQuery();
                 cmd.Dispose();
-                conOleDb.Close();
-                conOleDb.Dispose();
+                conMysql.Close();
+                conMysql.Dispose();
             }
             catch (Exception ex)
             {
@@ -53,13 +53,13 @@ namespace DatabaseLib
             DataSet ds = new DataSet();
             try
             {
-                using MySqlConnection conOleDb = new MySqlConnection(strConnect);
-                conOleDb.Open();
-                using MySqlDataAdapter adapter = new MySqlDataAdapter(strSql, conOleDb);
+                using MySqlConnection conMysql = new MySqlConnection(strConnect);
+                conMysql.Open();
+                using MySqlDataAdapter adapter = new MySqlDataAdapter(strSql, conMysql);
                 adapter.Fill(ds);
                 adapter.Dispose();
-                conOleDb.Close();
-                conOleDb.Dispose();
+                conMysql.Close();
+                conMysql.Dispose();
             }
             catch (Exception ex)
             {
@@ -84,11 +84,11 @@ namespace DatabaseLib
             DataSet ds = new DataSet();
             try
             {
-                MySqlConnection conOleDb = new MySqlConnection(strConnInfo);
-                conOleDb.Open();
+                MySqlConnection conMysql = new MySqlConnection(strConnInfo);
+                conMysql.Open();
                 // Success is 0 as soon as Open succeeds, and no query is sent.
                 iRes = 0;
-                conOleDb.Close();
+                conMysql.Close();
             }
             catch (Exception ex)
             {

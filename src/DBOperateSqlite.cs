@@ -25,11 +25,11 @@ namespace DatabaseLib
             if (string.IsNullOrEmpty(strConnect) || string.IsNullOrEmpty(strSql)) return iRes;
             try
             {
-                using SQLiteConnection conOleDb = new SQLiteConnection(strConnect);
-                conOleDb.Open();
-                using SQLiteCommand cmd = new SQLiteCommand(strSql, conOleDb);
+                using SQLiteConnection conSqlite = new SQLiteConnection(strConnect);
+                conSqlite.Open();
+                using SQLiteCommand cmd = new SQLiteCommand(strSql, conSqlite);
                 iRes = cmd.ExecuteNonQuery();
-                conOleDb.Close();
+                conSqlite.Close();
             }
             catch (Exception ex)
             {
@@ -51,12 +51,12 @@ namespace DatabaseLib
             DataSet ds = new DataSet();
             try
             {
-                using SQLiteConnection conOleDb = new SQLiteConnection(strConnect);
-                conOleDb.Open();
+                using SQLiteConnection conSqlite = new SQLiteConnection(strConnect);
+                conSqlite.Open();
                 using SQLiteDataAdapter adapter = new SQLiteDataAdapter();
-                adapter.SelectCommand = new SQLiteCommand(strSql, conOleDb);
+                adapter.SelectCommand = new SQLiteCommand(strSql, conSqlite);
                 adapter.Fill(ds);
-                conOleDb.Close();
+                conSqlite.Close();
             }
             catch (Exception ex)
             {
