@@ -147,17 +147,17 @@ namespace DatabaseLib
             if (string.IsNullOrEmpty(strConnect) || string.IsNullOrEmpty(strSql))
                 return iRetCount;
 
-            SqlConnection connetion = null;
+            SqlConnection connection = null;
             SqlCommand cmd = null;
 
             try
             {
-                connetion = new SqlConnection(strConnect);
-                connetion.Open();
+                connection = new SqlConnection(strConnect);
+                connection.Open();
 
                 cmd = new SqlCommand();
                 cmd.CommandText = strSql;
-                cmd.Connection = connetion;
+                cmd.Connection = connection;
                 cmd.CommandTimeout = 15;
                 iRetCount = cmd.ExecuteNonQuery();
 
@@ -178,9 +178,9 @@ namespace DatabaseLib
                 {
                     cmd.Dispose();
                 }
-                if (null != connetion)
+                if (null != connection)
                 {
-                    connetion.Close();
+                    connection.Close();
                 }
             }
             return iRetCount;
@@ -194,16 +194,16 @@ namespace DatabaseLib
             // On failure an empty or partly filled DataSet is returned, not null.
             DataSet ds = new DataSet();
             SqlCommand cmd = null;
-            SqlConnection connetion = null;
+            SqlConnection connection = null;
             SqlDataAdapter sda = null;
             try
             {
-                connetion = new SqlConnection(strConnect);
-                connetion.Open();
+                connection = new SqlConnection(strConnect);
+                connection.Open();
                 
                 cmd = new SqlCommand();
                 cmd.CommandText = strSql;
-                cmd.Connection = connetion;
+                cmd.Connection = connection;
 
                 sda = new SqlDataAdapter(cmd);
                 sda.Fill(ds);
@@ -222,9 +222,9 @@ namespace DatabaseLib
                 {
                     sda.Dispose();
                 }
-                if (null != connetion)
+                if (null != connection)
                 {
-                    connetion.Close();
+                    connection.Close();
                 }
             }
             return ds;
@@ -237,14 +237,14 @@ namespace DatabaseLib
             if (string.IsNullOrEmpty(strConnInfo) || string.IsNullOrEmpty(strCmd) || string.IsNullOrEmpty(strDBName))
                 return iRetValue;
 
-            SqlConnection connetion = null;
+            SqlConnection connection = null;
             SqlCommand cmdCheck = null;
             SqlDataAdapter sdaCheck = null;
 
             try
             {
-                connetion = new SqlConnection(strConnInfo);
-                connetion.Open();
+                connection = new SqlConnection(strConnInfo);
+                connection.Open();
                 
                 cmdCheck = new SqlCommand();
                 // Sessions with spid above 50 are user sessions; lower ids belong to the server
@@ -252,7 +252,7 @@ namespace DatabaseLib
                 // spliced into the text.
                 cmdCheck.CommandText = "SELECT spid FROM sysprocesses ,sysdatabases WHERE sysprocesses.dbid=sysdatabases.dbid and  spid>50 AND sysdatabases.Name=@dbName";
                 cmdCheck.Parameters.AddWithValue("@dbName", strDBName);
-                cmdCheck.Connection = connetion;
+                cmdCheck.Connection = connection;
 
                 DataSet dsPid = new DataSet();
                 sdaCheck = new SqlDataAdapter(cmdCheck);
@@ -272,7 +272,7 @@ namespace DatabaseLib
                             // The spid comes from the server's own query result, so this is the
                             // only place a value is put into the SQL text.
                             cmdCheck.CommandText = string.Format("KILL {0}", dr[0]);
-                            cmdCheck.Connection = connetion;
+                            cmdCheck.Connection = connection;
                             cmdCheck.ExecuteNonQuery();
                         }
                     }
@@ -286,7 +286,7 @@ namespace DatabaseLib
                 // strCmd runs only after the sessions on the database have been ended, because a
                 // restore needs the database to have no other users.
                 cmdCheck.CommandText = strCmd;
-                cmdCheck.Connection = connetion;
+                cmdCheck.Connection = connection;
                 cmdCheck.ExecuteNonQuery();
                 // Returns 0 only when strCmd itself succeeded; any other failure leaves -1.
                 iRetValue = 0;
@@ -305,9 +305,9 @@ namespace DatabaseLib
                 {
                     sdaCheck.Dispose();
                 }
-                if (null != connetion)
+                if (null != connection)
                 {
-                    connetion.Close();
+                    connection.Close();
                 }
             }
             return iRetValue;
