@@ -353,8 +353,7 @@ namespace DatabaseLib
             }
             // Excel is read through the Access OLE DB helper, so strConn must be an OLE DB
             // provider string for the workbook.
-            DataSet ds = DBOperateAccess.ExcuteQuery(strConn, strSql);
-            return ds;
+            return DBOperateAccess.ExcuteQuery(strConn, strSql);
         }
 
         /// <summary>

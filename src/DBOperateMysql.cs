@@ -81,7 +81,6 @@ namespace DatabaseLib
             {
                 return iRes;
             }
-            DataSet ds = new DataSet();
             try
             {
                 MySqlConnection conMysql = new MySqlConnection(strConnInfo);

@@ -473,7 +473,6 @@ namespace DatabaseLib
             {
                 return iRetValue;
             }
-            DataSet ds = new DataSet();
             try
             {
                 SqlConnection connection = new SqlConnection(strConnInfo);
