@@ -247,7 +247,6 @@ namespace DatabaseLib
                 // The statement needs exactly one parameter placeholder. OLE DB binds by position,
                 // so the name "@image" is not matched against the SQL.
                 OleDbParameter para = new OleDbParameter("@image", OleDbType.Binary);
-                para.Value = byImageArray;
                 cmd.Parameters.Add(para).Value = byImageArray;
                 iRes = cmd.ExecuteNonQuery();
             }
@@ -302,7 +301,6 @@ namespace DatabaseLib
                         cmd.Connection = conOleDb;
                         cmd.CommandText = strTemp[i];
                         OleDbParameter para = new OleDbParameter("@image", OleDbType.Binary);
-                        para.Value = lsImageArray[i];
                         cmd.Parameters.Add(para).Value = lsImageArray[i];
                         iRes = cmd.ExecuteNonQuery();
                     }
@@ -313,7 +311,6 @@ namespace DatabaseLib
                     cmd.Connection = conOleDb;
                     cmd.CommandText = strSql;
                     OleDbParameter para = new OleDbParameter("@image", OleDbType.Binary);
-                    para.Value = lsImageArray[0];
                     cmd.Parameters.Add(para).Value = lsImageArray[0];
                     iRes = cmd.ExecuteNonQuery();
                 }

@@ -29,9 +29,7 @@ namespace DatabaseLib
                 conMysql.Open();
                 using MySqlCommand cmd = new MySqlCommand(strSql, conMysql);
                 iRes = cmd.ExecuteNonQuery();
-                cmd.Dispose();
                 conMysql.Close();
-                conMysql.Dispose();
             }
             catch (Exception ex)
             {
@@ -57,9 +55,7 @@ namespace DatabaseLib
                 conMysql.Open();
                 using MySqlDataAdapter adapter = new MySqlDataAdapter(strSql, conMysql);
                 adapter.Fill(ds);
-                adapter.Dispose();
                 conMysql.Close();
-                conMysql.Dispose();
             }
             catch (Exception ex)
             {

@@ -367,7 +367,6 @@ namespace DatabaseLib
                         cmd.CommandText = sbSql.ToString();
                         cmd.ExecuteNonQuery();
                     }
-                    fs.Dispose();
                 }
                 iRetValue = 0;
             }
@@ -447,7 +446,6 @@ namespace DatabaseLib
                         cmd.CommandText = sbSql.ToString();
                         cmd.ExecuteNonQuery();
                     }
-                    fs.Dispose();
                 }
                 iRetValue = 0;
             }
