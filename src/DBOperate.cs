@@ -71,12 +71,12 @@ namespace DatabaseLib
                         Regex regex = new Regex("'[^']*'");
                         if (regex.IsMatch(strSql))
                         {
-                            String[] str = regex.Split(strSql);
+                            String[] strPieces = regex.Split(strSql);
                             string strReplace = strSql;
-                            for (int i = 0; i < str.Count(); i++)
+                            for (int i = 0; i < strPieces.Count(); i++)
                             {
                                 // Pieces that are empty or only a comma are left unchanged.
-                                if (str[i] != "" && str[i].Trim() != ",") strReplace = strReplace.Replace(str[i], str[i].Replace('#', '\''));
+                                if (strPieces[i] != "" && strPieces[i].Trim() != ",") strReplace = strReplace.Replace(strPieces[i], strPieces[i].Replace('#', '\''));
                             }
                             strSql = strReplace;
                         }

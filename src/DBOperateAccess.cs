@@ -67,13 +67,13 @@ namespace DatabaseLib
                 // A ';' inside a string literal also splits.
                 if (strSql.Contains(';'))
                 {
-                    string[] strTemp = strSql.Split(';');
-                    for (int i = 0; i < strTemp.Length; i++)
+                    string[] strSqlArray = strSql.Split(';');
+                    for (int i = 0; i < strSqlArray.Length; i++)
                     {
                         // Skips the empty piece left by a trailing semicolon, e.g. "A;B;" runs A
                         // and B only.
-                        if (string.IsNullOrEmpty(strTemp[i])) continue;
-                        oledbCmd.CommandText = strTemp[i];
+                        if (string.IsNullOrEmpty(strSqlArray[i])) continue;
+                        oledbCmd.CommandText = strSqlArray[i];
                         iRes = oledbCmd.ExecuteNonQuery();
                     }
                 }
@@ -146,11 +146,11 @@ namespace DatabaseLib
                 cmd.Connection = conOleDb;               
                 if (strSql.Contains(';'))
                 {
-                    string[] strTemp = strSql.Split(';');
-                    for (int i = 0; i < strTemp.Length; i++)
+                    string[] strSqlArray = strSql.Split(';');
+                    for (int i = 0; i < strSqlArray.Length; i++)
                     {
-                        if (string.IsNullOrEmpty(strTemp[i])) continue;
-                        cmd.CommandText = strTemp[i];
+                        if (string.IsNullOrEmpty(strSqlArray[i])) continue;
+                        cmd.CommandText = strSqlArray[i];
                         iRes = cmd.ExecuteNonQuery();
                     }
                 }
@@ -292,14 +292,14 @@ namespace DatabaseLib
                 // an entry for every split piece up to the last non-empty one.
                 if (strSql.Contains(';'))
                 {
-                    string[] strTemp = strSql.Split(';');
-                    for (int i = 0; i < strTemp.Length; i++)
+                    string[] strSqlArray = strSql.Split(';');
+                    for (int i = 0; i < strSqlArray.Length; i++)
                     {
-                        if (string.IsNullOrEmpty(strTemp[i])) continue;
+                        if (string.IsNullOrEmpty(strSqlArray[i])) continue;
                         if (null != cmd) cmd.Dispose();
                         cmd = new OleDbCommand();
                         cmd.Connection = conOleDb;
-                        cmd.CommandText = strTemp[i];
+                        cmd.CommandText = strSqlArray[i];
                         OleDbParameter para = new OleDbParameter("@image", OleDbType.Binary);
                         cmd.Parameters.Add(para).Value = lsImageArray[i];
                         iRes = cmd.ExecuteNonQuery();
